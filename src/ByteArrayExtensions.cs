@@ -1,0 +1,37 @@
+namespace Tinker.PeerNetwork
+{
+    #region ByteArrayExtensions
+    /// <summary>
+    /// Extends the byte array class functionality
+    /// </summary>
+    public static class ByteArrayExtensions
+    {
+        // ----------------------------
+        // static member variables
+        // ----------------------------
+
+		private static Metadata _metadata = null;
+
+        /// <summary>
+        /// Gets the metadata for the given data.
+        /// </summary>
+        /// <returns>The metadata.</returns>
+        /// <param name="data">The data to get the metadata for</param>
+        public static Metadata GetMetadata(this byte[] data)
+        {
+			return _metadata;
+        }
+
+        /// <summary>
+        /// Sets the metadata for the given data.
+        /// </summary>
+        /// <param name="data">Data to set the metadata for</param>
+        /// <param name="metadata">Metadata to set</param>
+        public static void SetMetadata(this byte[] data, Metadata metadata)
+        {
+			_metadata = metadata;
+        }
+    }
+
+    #endregion ByteArrayExtensions
+}
