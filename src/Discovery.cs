@@ -88,6 +88,29 @@ namespace Tinker.PeerNetwork
 
         public delegate void DiscoveryResolvedCompletion(bool success, string name, IPAddress ipAddress, ushort port);
 
+        private bool browserEventsRegistered = false;
+        private bool publisherEventsRegistered = false;
+
+        internal Discovery(string name, string type, string domain, ushort port, IDiscoveryDelegate discoveryDelegate)
+        {
+            Name = name;
+            Type = type;
+            Domain = domain;
+            Port = port;
+            this.discoveryDelegate = discoveryDelegate;
+
+            service = new DNSSDService();
+            eventManager = new DNSSDEventManager();
+
+            resolvingServices = new Dictionary<string, ResolvingService>();
+            resolveRetries = new Dictionary<string, int>();
+
+            resolveTask = new QueuedTaskScheduler(System.Threading.Tasks.TaskScheduler.Default, 1);
+            resolveCancelSource = new TaskCancellationSource();
+            resolveSignal = new System.Threading.ManualResetEvent(false);
+            resolveContext = new ContextHelper();
+        }
+
         /// <summary>
         /// Starts browsing, unless the domain or type is empty or a browse is already running. If
         /// the browse call throws, the searching flag and the event hookup are rolled back so a
@@ -408,8 +431,8 @@ namespace Tinker.PeerNetwork
         }
 
         /// <summary>
-        /// Stops any earlier resolver and makes a new COM instance, because only one resolve is
-        /// kept in flight at a time.
+        /// Stops any earlier resolver and makes a new one, because only one resolve is kept in
+        /// flight at a time.
         /// </summary>
         private void Resolve(uint ifIndex, string serviceName)
         {
@@ -424,9 +447,7 @@ namespace Tinker.PeerNetwork
                 }
 
                 // Create a new resolver for every resolution
-                resolver = (DNSSDService)Activator.CreateInstance(
-                    Marshal.GetTypeFromCLSID(new Guid("24CD4DE9-FF84-4701-9DC1-9B69E0D1090A"))
-                );
+                resolver = new DNSSDService();
 
                 resolver.Resolve(0, ifIndex, serviceName, Type, Domain, eventManager);
             }
@@ -593,6 +614,62 @@ namespace Tinker.PeerNetwork
             {
                 resolveRetries.Remove(name);
             }
+        }
+
+        /// <summary>
+        /// Browsing takes the found, lost, resolved, query answered and operation failed events;
+        /// each handler is attached once while browsing is active.
+        /// </summary>
+        private void RegisterBrowserEvents()
+        {
+            if (browserEventsRegistered)
+            {
+                return;
+            }
+
+            browserEventsRegistered = true;
+            eventManager.ServiceFound += OnServiceFound;
+            eventManager.ServiceLost += OnServiceLost;
+            eventManager.ServiceResolved += OnServiceResolved;
+            eventManager.QueryRecordAnswered += OnQueryAnswered;
+            eventManager.OperationFailed += OnOperationFailed;
+        }
+
+        private void UnregisterBrowserEvents()
+        {
+            if (!browserEventsRegistered)
+            {
+                return;
+            }
+
+            browserEventsRegistered = false;
+            eventManager.ServiceFound -= OnServiceFound;
+            eventManager.ServiceLost -= OnServiceLost;
+            eventManager.ServiceResolved -= OnServiceResolved;
+            eventManager.QueryRecordAnswered -= OnQueryAnswered;
+            eventManager.OperationFailed -= OnOperationFailed;
+        }
+
+        private void RegisterPublisherEvents()
+        {
+            if (publisherEventsRegistered)
+            {
+                return;
+            }
+
+            publisherEventsRegistered = true;
+            eventManager.ServiceRegistered += OnServiceRegistered;
+        }
+
+        private void UnregisterPublisherEvents()
+        {
+            if (!publisherEventsRegistered)
+            {
+                return;
+            }
+
+            publisherEventsRegistered = false;
+            eventManager.ServiceRegistered -= OnServiceRegistered;
         }
 
         /**

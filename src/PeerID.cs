@@ -3,6 +3,7 @@ using System.Text;
 using System.Collections.Generic;
 using NLog;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Tinker.Kit;
 
 namespace Tinker.PeerNetwork {
@@ -123,6 +124,35 @@ namespace Tinker.PeerNetwork {
             string jsonString = JsonConvert.SerializeObject(peerIdDict);
             logger.Debug("Peer ID JSON => {0}", jsonString);
             return jsonString;
+        }
+
+        /// <summary>
+        /// Reads back every key that EncodeToJsonString writes; keys that are absent stay null (or
+        /// 0). Returns false when the text is no JSON object.
+        /// </summary>
+        private bool SetupWithJsonString(string jsonString) {
+            JObject json;
+            try {
+                json = JsonConvert.DeserializeObject<JToken>(jsonString,
+                    new JsonSerializerSettings { DateParseHandling = DateParseHandling.None }) as JObject;
+            }
+            catch (JsonException) {
+                return false;
+            }
+            if (json == null) {
+                return false;
+            }
+
+            this.Name = (string)json[NAME_KEY];
+            this.Uuid = (string)json[UUID_KEY];
+            this.Platform = (string)json[PLATFORM_KEY];
+            this.AwdlAddress = (string)json[AWDL_ADDRESS_KEY];
+            this.IpAddress = (string)json[IP_ADDRESS_KEY];
+            this.IpAddress6 = (string)json[IP_ADDRESS_6_KEY];
+            JObject userInfo = json[USER_INFO_KEY] as JObject;
+            this.UserInfo = (userInfo != null) ? userInfo.ToObject<Dictionary<string, object>>() : null;
+            this.Encryption = (uint?)json[ENCRYPTION_KEY] ?? 0;
+            return true;
         }
 
         public byte[] EncodeToJsonData() {

@@ -546,9 +546,9 @@ namespace Tinker.PeerNetwork
 
             if (session == null)
             {
-                if (metadata.MessageType == Metadata.Type.RawBytesType)
+                if (metadata.MessageType == Metadata.Type.DataType)
                 {
-                    // Only raw-bytes and file messages can start a session. Any other message type
+                    // Only data and file messages can start a session. Any other message type
                     // that arrives without a known session is dropped.
                     session = DataTransferSession.IncomingSession(metadata, fromPeerId.Name, this);
                 }

@@ -108,9 +108,9 @@ namespace Tinker.PeerNetwork
 			Coder.EncodeData(data, m);
 		}
 
-		internal virtual void RequestToStop(bool retry)
+		internal virtual void RequestToStop(bool restart)
 		{
-			ShouldRetryConnection = retry;
+			ShouldRetryConnection = restart;
 			if (StreamService != null)
 			{
 				StreamService.RequestToStop ();

@@ -60,9 +60,9 @@ namespace Tinker.PeerNetwork
 		/// The base class only sets the retry flag because no StreamService exists here, so the USB
 		/// connection is closed explicitly.
 		/// </summary>
-		internal override void RequestToStop(bool retry)
+		internal override void RequestToStop(bool restart)
 		{
-			base.RequestToStop(retry);
+			base.RequestToStop(restart);
 			Stop();
 		}
 
