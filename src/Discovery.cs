@@ -192,8 +192,8 @@ namespace Tinker.PeerNetwork
         }
 
         /// <summary>
-        /// Stops any running browse and browses again. The researching flag is set here but never
-        /// cleared in this class, so while it stays true, later calls are skipped.
+        /// Stops any running browse and browses again. The researching flag skips calls made while
+        /// one is in progress, such as from a delegate callback of the stop.
         /// </summary>
         internal void Research()
         {
@@ -216,6 +216,7 @@ namespace Tinker.PeerNetwork
                 }
 
                 Search();
+                researching = false;
             }
         }
 
@@ -303,8 +304,8 @@ namespace Tinker.PeerNetwork
         }
 
         /// <summary>
-        /// Same pattern as Research: the republishing flag is never cleared here, so once it is
-        /// set, later calls are skipped.
+        /// Same pattern as Research: the republishing flag skips calls made while one is in
+        /// progress.
         /// </summary>
         internal void Republish()
         {
@@ -324,6 +325,7 @@ namespace Tinker.PeerNetwork
                 }
 
                 Publish();
+                republishing = false;
             }
         }
 
@@ -825,9 +827,8 @@ namespace Tinker.PeerNetwork
                 String error = String.Format("Discovery ({0}) FAILED to parse ip address for service ({1}) due to {2}", GetHashCode(), hostname, e.Message);
                 logger.Warn(error);
 
-                // The error completion is looked up by hostname, while the stored context is keyed
-                // by service name, so this lookup may find nothing.
-                InvokeResolveErrorCompletion(hostname);
+                // The stored context is keyed by service name.
+                InvokeResolveErrorCompletion(rService.Name);
 
                 if (discoveryDelegate != null)
                 {

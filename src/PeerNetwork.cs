@@ -145,9 +145,8 @@ namespace Tinker.PeerNetwork
                     }
                 }
 
-                // The raw argument is passed on, not localPeerId.Name, so an empty name reaches
-                // Core unchanged.
-                core.StartAdvertiser(name, networkName);
+                // An empty name keeps the current one.
+                core.StartAdvertiser(localPeerId.Name, networkName);
             }
         }
 
@@ -157,8 +156,19 @@ namespace Tinker.PeerNetwork
         /// <param name="name">the name of the peer</param>
         public void StartBrowserWithName(string name)
         {
-            // This does not lock and does not update localPeerId.Name.
-            core.StartBrowser(name, networkName);
+            lock (syncLock)
+            {
+                // An empty name keeps the current one.
+                if (!string.IsNullOrEmpty(name))
+                {
+                    if (!name.Equals(localPeerId.Name))
+                    {
+                        localPeerId.Name = name;
+                    }
+                }
+
+                core.StartBrowser(localPeerId.Name, networkName);
+            }
         }
 
         /// <summary>
@@ -224,9 +234,9 @@ namespace Tinker.PeerNetwork
             core.StopBrowser();
             core.StopAdvertiser();
             // Cancelling first stops queued file tasks from starting and registering new sessions
-            // before they are cleared. Because the token is never recreated, later file sends
-            // never start.
+            // before they are cleared. A new token lets file sends start again after a restart.
             cancelSessionsToken.Cancel();
+            cancelSessionsToken = new CancellationTokenSource();
             ClearAllTransferSessions();
             // Sessions are cleared before peers are disconnected. The per-peer clears triggered by
             // the disconnects then find nothing to remove.
@@ -756,8 +766,11 @@ namespace Tinker.PeerNetwork
 
         bool ICoreDelegate.CoreShouldAcceptPeerConnection(Core core, PeerID fromPeerId)
         {
-            // Every incoming connection is accepted; no filtering happens at this layer.
-            return true;
+            // The host decides; without a delegate the connection is accepted.
+            if (peerNetworkDelegate == null)
+                return true;
+
+            return peerNetworkDelegate.PeerNetworkShouldAcceptPeerConnection(this, fromPeerId);
         }
 
         void ICoreDelegate.CoreWillConnectToPeer(Core core, string peerName, object context)

@@ -228,6 +228,9 @@ namespace Tinker.PeerNetwork
 
 		public void StreamServiceDidStart(StreamService service)
 		{
+			// This can run before the constructor has stored the StreamService, and the delegate
+			// sends through it at once.
+			StreamService = service;
 			logger.Debug("PeerService ({0}) did start", GetHashCode());
 			if (serviceDelegate != null)
 			{

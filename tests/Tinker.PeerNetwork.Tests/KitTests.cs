@@ -42,7 +42,9 @@ namespace Tinker.PeerNetwork.Tests
 				{
 					int now = Interlocked.Increment(ref running);
 					lock (tasks) mostRunning = System.Math.Max(mostRunning, now);
-					Thread.Sleep(50);
+					// Each task stays until a second one runs beside it, so a third would be seen.
+					SpinWait.SpinUntil(() => Volatile.Read(ref running) >= 2, 2000);
+					Thread.Sleep(20);
 					Interlocked.Decrement(ref running);
 				}, CancellationToken.None, TaskCreationOptions.None, scheduler));
 			}

@@ -30,14 +30,15 @@ namespace Tinker.PeerNetwork.Tests
 		}
 
 		/// <summary>
-		/// Waits until an event equal to the text is recorded; false after the time-out.
+		/// Waits until an event equal to the text has been recorded count times; false after the
+		/// time-out.
 		/// </summary>
-		public bool WaitFor(string text, int milliseconds = 30000)
+		public bool WaitFor(string text, int count = 1, int milliseconds = 30000)
 		{
 			DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
 			lock (events)
 			{
-				while (!events.Contains(text))
+				while (Count(text) < count)
 				{
 					TimeSpan left = end - DateTime.UtcNow;
 					if (left <= TimeSpan.Zero)
@@ -50,11 +51,11 @@ namespace Tinker.PeerNetwork.Tests
 			}
 		}
 
-		public bool Saw(string text)
+		public int Count(string text)
 		{
 			lock (events)
 			{
-				return events.Contains(text);
+				return events.Count(e => e == text);
 			}
 		}
 
