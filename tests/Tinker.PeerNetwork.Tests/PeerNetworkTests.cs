@@ -164,6 +164,18 @@ namespace Tinker.PeerNetwork.Tests
 		}
 
 		[Fact]
+		public void ConnectingToAPeerBeforeItIsFoundConnectsWhenItAppears()
+		{
+			alice = Start("Alice", aliceHost);
+			alice.ConnectToPeer("Bob", "queued");
+
+			bob = Start("Bob", bobHost);
+
+			Assert.True(aliceHost.WaitFor("connected Bob queued"));
+			Assert.True(bobHost.WaitFor("connected Alice"));
+		}
+
+		[Fact]
 		public void AfterStopThePeerIsLostAndAfterANewStartFilesAreSentAgain()
 		{
 			StartAliceAndBob();
