@@ -114,13 +114,7 @@ namespace Tinker.PeerNetwork
             {
                 // A null or empty name keeps the current name, so browsing and advertising still
                 // start.
-                if (!string.IsNullOrEmpty(name))
-                {
-                    if (!name.Equals(localPeerId.Name))
-                    {
-                        localPeerId.Name = name;
-                    }
-                }
+                TakePeerName(name);
 
                 core.StartBrowser(localPeerId.Name, networkName);
                 core.StartAdvertiser(localPeerId.Name, networkName);
@@ -137,15 +131,8 @@ namespace Tinker.PeerNetwork
         {
             lock (syncLock)
             {
-                if (!string.IsNullOrEmpty(name))
-                {
-                    if (!name.Equals(localPeerId.Name))
-                    {
-                        localPeerId.Name = name;
-                    }
-                }
-
                 // An empty name keeps the current one.
+                TakePeerName(name);
                 core.StartAdvertiser(localPeerId.Name, networkName);
             }
         }
@@ -159,15 +146,22 @@ namespace Tinker.PeerNetwork
             lock (syncLock)
             {
                 // An empty name keeps the current one.
-                if (!string.IsNullOrEmpty(name))
-                {
-                    if (!name.Equals(localPeerId.Name))
-                    {
-                        localPeerId.Name = name;
-                    }
-                }
-
+                TakePeerName(name);
                 core.StartBrowser(localPeerId.Name, networkName);
+            }
+        }
+
+        /// <summary>
+        /// Takes a non-empty name as the local peer name; callers hold syncLock.
+        /// </summary>
+        private void TakePeerName(string name)
+        {
+            if (!string.IsNullOrEmpty(name))
+            {
+                if (!name.Equals(localPeerId.Name))
+                {
+                    localPeerId.Name = name;
+                }
             }
         }
 

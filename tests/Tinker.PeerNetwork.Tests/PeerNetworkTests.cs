@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
-using Bonjour;
 using Xunit;
 
 namespace Tinker.PeerNetwork.Tests
@@ -50,23 +48,6 @@ namespace Tinker.PeerNetwork.Tests
 			alice.ConnectToPeer("Bob", "context");
 			Assert.True(aliceHost.WaitFor("connected Bob context"));
 			Assert.True(bobHost.WaitFor("connected Alice"));
-		}
-
-		/// <summary>
-		/// Waits for a condition that no event reports, such as a file of the stand-in appearing.
-		/// </summary>
-		private static bool Eventually(Func<bool> condition, int milliseconds = 30000)
-		{
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!condition())
-			{
-				if (watch.ElapsedMilliseconds > milliseconds)
-				{
-					return false;
-				}
-				Thread.Sleep(50);
-			}
-			return true;
 		}
 
 		public void Dispose()
@@ -199,7 +180,7 @@ namespace Tinker.PeerNetwork.Tests
 		public void EveryRestartBrowsesAndAdvertisesAgain()
 		{
 			StartAliceAndBob();
-			string registration = Path.Combine(DNSSDService.Folder, "_" + networkName + "._tcp.local", "Alice");
+			string registration = Registration.FileOf(networkName, "Alice");
 
 			for (int restart = 1; restart <= 3; restart++)
 			{
@@ -215,7 +196,7 @@ namespace Tinker.PeerNetwork.Tests
 				}
 
 				Assert.True(aliceHost.WaitFor("found Bob", 1 + restart));
-				Assert.True(Eventually(() => File.Exists(registration)));
+				Assert.True(Registration.Eventually(() => File.Exists(registration)));
 			}
 		}
 

@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
-using Bonjour;
 using Xunit;
 
 namespace Tinker.PeerNetwork.Tests
@@ -36,12 +33,8 @@ namespace Tinker.PeerNetwork.Tests
 
 		private void AttachBob()
 		{
-			string registration = Path.Combine(DNSSDService.Folder, "_" + networkName + "._tcp.local", "Bob");
-			Stopwatch watch = Stopwatch.StartNew();
-			while (!File.Exists(registration) && watch.ElapsedMilliseconds < 30000)
-			{
-				Thread.Sleep(50);
-			}
+			string registration = Registration.FileOf(networkName, "Bob");
+			Assert.True(Registration.Eventually(() => File.Exists(registration)));
 			Environment.SetEnvironmentVariable("USB_STANDIN_DEVICES", "DEVICE-1=localhost:" + File.ReadAllLines(registration)[1]);
 		}
 
