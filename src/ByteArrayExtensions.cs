@@ -10,7 +10,7 @@ namespace Tinker.PeerNetwork
         // static member variables
         // ----------------------------
 
-		private static Metadata _metadata = null;
+		private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<byte[], Metadata> _metadata = new System.Runtime.CompilerServices.ConditionalWeakTable<byte[], Metadata>();
 
         /// <summary>
         /// Gets the metadata for the given data.
@@ -19,7 +19,8 @@ namespace Tinker.PeerNetwork
         /// <param name="data">The data to get the metadata for</param>
         public static Metadata GetMetadata(this byte[] data)
         {
-			return _metadata;
+			Metadata metadata;
+			return _metadata.TryGetValue(data, out metadata) ? metadata : null;
         }
 
         /// <summary>
@@ -29,7 +30,11 @@ namespace Tinker.PeerNetwork
         /// <param name="metadata">Metadata to set</param>
         public static void SetMetadata(this byte[] data, Metadata metadata)
         {
-			_metadata = metadata;
+			lock (_metadata)
+			{
+				_metadata.Remove(data);
+				_metadata.Add(data, metadata);
+			}
         }
     }
 

@@ -37,6 +37,7 @@ namespace Tinker.PeerNetwork
 		private HashSet<PeerService> connectedPeerServices = new HashSet<PeerService>();
 
 		private readonly object syncLock = new object();
+		private System.Threading.CancellationTokenSource usbStartDelay = new System.Threading.CancellationTokenSource();
 
 		private static NLog.Logger logger = NLog.LogManager.GetLogger("Core");
 
@@ -96,11 +97,13 @@ namespace Tinker.PeerNetwork
 		{
 			if (delay)
 			{
-				Task.Delay(3000).ContinueWith(t =>
+				// A stop within the delay cancels this start.
+				usbStartDelay = new System.Threading.CancellationTokenSource();
+				Task.Delay(3000, usbStartDelay.Token).ContinueWith(t =>
 				{
 					UsbManager.Instance.UsbManagerStatusUpdated += UsbManager_UsbManagerStatusUpdated;
 					UsbManager.Instance.Start();
-				});
+				}, TaskContinuationOptions.OnlyOnRanToCompletion);
 			}
 			else
 			{
@@ -111,6 +114,7 @@ namespace Tinker.PeerNetwork
 
 		internal void StopUsbManager()
 		{
+			usbStartDelay.Cancel();
 			UsbManager.Instance.Stop();
 			UsbManager.Instance.UsbManagerStatusUpdated -= UsbManager_UsbManagerStatusUpdated;
 		}
@@ -867,11 +871,11 @@ namespace Tinker.PeerNetwork
 							}
 						}
 
-						foreach (PeerService s in connectingPeerServices.ToList())
+						foreach (PeerService s in connectingPeerServices.Where(s => { return service.Name.Equals(s.Name); }).ToList())
 						{
 							if (s.PeerId != null && s.PeerId.UsbConnection == service.PeerId.UsbConnection)
 							{
-								connectingPeerServices.Remove(service);
+								connectingPeerServices.Remove(s);
 							}
 						}
 

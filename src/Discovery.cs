@@ -62,10 +62,11 @@ namespace Tinker.PeerNetwork
         private QueuedTaskScheduler resolveTask = null;
         private TaskCancellationSource resolveCancelSource = null;
         /// <summary>
-        /// Set by a query answer or by a resolve exception, and reset after each wait. A late Set
-        /// from an earlier attempt can release the next attempt's wait early.
+        /// Set by a query answer for the name being resolved or by a resolve exception, and reset
+        /// after each wait.
         /// </summary>
         private System.Threading.ManualResetEvent resolveSignal = null;
+        private string resolvingName = null;
         private ContextHelper resolveContext = null;
 
         private readonly object syncLock = new Object();
@@ -424,6 +425,11 @@ namespace Tinker.PeerNetwork
                         }
                     }
                 }
+                else
+                {
+                    // A name that answers gets its full retries again the next time.
+                    ClearResolveRetryCounter(serviceName);
+                }
 
                 // Reset after every attempt, whether it timed out or not, so the next wait starts
                 // unsignalled.
@@ -441,6 +447,7 @@ namespace Tinker.PeerNetwork
             try
             {
                 logger.Debug("Discovery ({0}) will resolve service ({1})", GetHashCode(), serviceName);
+                resolvingName = serviceName;
 
                 // Clear service if it's existing
                 if (resolver != null)
@@ -789,8 +796,12 @@ namespace Tinker.PeerNetwork
             }
 
             // The signal is set before parsing, so a parse failure still ends the wait without
-            // counting as a timeout.
-            resolveSignal.Set();
+            // counting as a timeout. A late answer for a name that timed out leaves the wait of
+            // the name being resolved now.
+            if (rService.Name == resolvingName)
+            {
+                resolveSignal.Set();
+            }
 
             try
             {

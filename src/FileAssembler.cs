@@ -116,8 +116,8 @@ namespace Tinker.PeerNetwork
 			}
 			catch (Exception e)
 			{
-				// On a write error the stream is closed and completion is reported with the error
-				// text.
+				// On a write error the stream is closed, the chunks still queued are dropped, and
+				// completion is reported once with the error text.
 				string error = string.Format ("FileAssembler ({0}) FAILED to assemble file ({1}) due to {2}", 
 					GetHashCode(), filePath, e.Message);
 				logger.Warn(error);
@@ -125,6 +125,7 @@ namespace Tinker.PeerNetwork
 				{
 					fileStream.Close ();
 				}
+				cancelToken.Cancel();
 				if (assemblerDelegate != null)
 				{
 					assemblerDelegate.FileAssemblerDidAssembleFile(this, fileUri, error);

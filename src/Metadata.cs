@@ -82,7 +82,18 @@ namespace Tinker.PeerNetwork
                         SetupWithJsonString(jsonString);
                     }
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    // A malformed later field must not leave the earlier ones filled in.
+                    Metadata defaults = new Metadata();
+                    foreach (var property in typeof(Metadata).GetProperties())
+                    {
+                        if (property.CanWrite)
+                        {
+                            property.SetValue(this, property.GetValue(defaults));
+                        }
+                    }
+                }
             }
         }
 

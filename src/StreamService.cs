@@ -281,6 +281,9 @@ namespace Tinker.PeerNetwork
 				{
 					return;
 				}
+				// The token is created before outputStarted is set, because SendData uses it as
+				// soon as outputStarted is true.
+				cancelToken = new CancellationTokenSource();
 				outputStarted = true;
 				stopOutputRequested = false;
 			}
@@ -292,10 +295,6 @@ namespace Tinker.PeerNetwork
 				outputStarted = false;
 				return;
 			}
-
-			// The token is created only when the stream is writable; SendData uses it only after
-			// outputStarted is true.
-			cancelToken = new CancellationTokenSource();
 
 			logger.Debug("StreamService ({0}) did start output stream", GetHashCode());
 			InvokeDidStartDelegate();

@@ -102,6 +102,7 @@ namespace Tinker.PeerNetwork
                         if (stopRequested)
                         {
                             // If we already requested to stop the listener we will break out of loop
+                            client.Close();
                             break;
                         }
 
@@ -133,8 +134,11 @@ namespace Tinker.PeerNetwork
                     }
                 }
 
-                started = false;
-                stopRequested = false;
+                lock (syncLock)
+                {
+                    started = false;
+                    stopRequested = false;
+                }
                 if (tcpServerDelegate != null)
                 {
                     tcpServerDelegate.TcpServerDidStop(this);
@@ -157,12 +161,14 @@ namespace Tinker.PeerNetwork
                 {
                     return;
                 }
+
+                // The flag must be set before tcpListener.Stop, so the accept loop sees a stop
+                // request and treats the exception from its pending call as a normal stop, not an
+                // error. It is set under the lock, so a loop that has already reset it stays reset.
+                stopRequested = true;
             }
 
             logger.Debug("Stopping TCP server ({0})", GetHashCode());
-            // The flag must be set before tcpListener.Stop, so the accept loop sees a stop request
-            // and treats the exception from its pending call as a normal stop, not an error.
-            stopRequested = true;
 
             try
             {

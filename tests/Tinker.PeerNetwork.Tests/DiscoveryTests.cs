@@ -16,6 +16,14 @@ namespace Tinker.PeerNetwork.Tests
 			OnServiceResolved(null, 0, 0, fullname, hostname, 4242, null);
 			OnQueryAnswered(null, 0, 0, hostname, DNSSDRRType.kDNSSDType_A, DNSSDRRClass.kDNSSDClass_IN, rdata, 0);
 		}
+
+		internal int Failures;
+
+		protected override void OnOperationFailed(DNSSDService service, DNSSDError error)
+		{
+			Interlocked.Increment(ref Failures);
+			base.OnOperationFailed(service, error);
+		}
 	}
 
 	public class DiscoveryTests
@@ -39,6 +47,24 @@ namespace Tinker.PeerNetwork.Tests
 			Assert.True(completed.Wait(10000));
 			Assert.False(success);
 			Assert.Equal("Remote Peer", name);
+		}
+
+		[Fact]
+		public void AnAnswerForATimedOutNameLeavesTheNextNameWaitingForItsOwn()
+		{
+			AnsweringDiscovery discovery = new AnsweringDiscovery();
+			discovery.Search();
+			ManualResetEventSlim resolved = new ManualResetEventSlim();
+			discovery.Resolve("Late", 0, (ok, name, address, port) => { });
+			discovery.Resolve("Next", 0, (ok, name, address, port) => { if (ok) resolved.Set(); });
+
+			// The second failure is the stand-in's answer to the first try of "Next", which then waits.
+			Assert.True(Registration.Eventually(() => discovery.Failures >= 2));
+			discovery.Answer("Late._x._tcp.local.", "localhost", new byte[] { 127, 0, 0, 1 });
+			DNSSDService next = new DNSSDService().Register(0, 0, "Next", discovery.Type, discovery.Domain, "", 4242, null, new DNSSDEventManager());
+
+			Assert.True(resolved.Wait(40000));
+			next.Stop();
 		}
 	}
 }

@@ -67,5 +67,18 @@ namespace Tinker.PeerNetwork.Tests
 			Assert.Single(recorder.Decoded);
 			Assert.Equal("after junk", recorder.Decoded[0].Value);
 		}
+
+		[Fact]
+		public void EachByteArrayKeepsItsOwnMetadata()
+		{
+			var first = new Metadata() { SessionId = "s1" };
+			var second = new Metadata() { SessionId = "s2" };
+			byte[] a = new byte[1], b = new byte[1];
+			a.SetMetadata(first);
+			b.SetMetadata(second);
+
+			Assert.Same(first, a.GetMetadata());
+			Assert.Null(new byte[1].GetMetadata());
+		}
 	}
 }
