@@ -124,8 +124,8 @@ namespace Tinker.PeerNetwork
 					break;
 			}
 
-			// The metadata is captured now and attached again inside the task, because the value
-			// returned by GetMetadata may change before the queued write runs.
+			// The metadata is captured now and attached again inside the task, because the same
+			// array could be given other metadata before the queued write runs.
 			var metadata = data.GetMetadata().Clone();
 			Task.Factory.StartNew(() => {
 
