@@ -8,11 +8,11 @@ namespace Tinker.PeerNetwork {
         /// <summary>
         /// 1032 bytes: a 1024-byte marker followed by two 4-byte size fields.
         /// </summary>
-        public const uint HeaderLength = 1024 + MetadataSizeLength + DataSizeLength;
+        public const uint HeaderLength = StartOfFrameLength + MetadataSizeLength + DataSizeLength;
         public const uint StartOfFrameLength = 1024;
         public const uint MetadataSizeLength = 4;
         public const uint DataSizeLength = 4;
-        public const uint MetadataSizeIndex = 1024;
+        public const uint MetadataSizeIndex = StartOfFrameLength;
         public const uint DataSizeIndex = MetadataSizeIndex + MetadataSizeLength;
         public const uint DataIndex = HeaderLength;
 
