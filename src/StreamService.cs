@@ -64,7 +64,7 @@ namespace Tinker.PeerNetwork
 
 			if (networkStream == null)
 			{
-				InvokeErrroDelegate(string.Format("StreamService ({0}) FAILED to get network stream", GetHashCode()));
+				InvokeErrorDelegate(string.Format("StreamService ({0}) FAILED to get network stream", GetHashCode()));
 				return;
 			}
 
@@ -82,7 +82,7 @@ namespace Tinker.PeerNetwork
 			// Output starts before input so that, when the read loop calls InvokeDidStartDelegate,
 			// both flags can be true and DidStart fires once.
 			Task.Run(() => {
-				StartOutpuStream();
+				StartOutputStream();
 				StartInputStream();
 			});
 
@@ -155,7 +155,7 @@ namespace Tinker.PeerNetwork
 					{
 						var error = string.Format("StreamService ({0}) FAILED to write to output stream due to {1}", GetHashCode(), e.Message);
 						logger.Warn(error);
-						InvokeErrroDelegate(error);
+						InvokeErrorDelegate(error);
 					}
 				}
 			}, cancelToken.Token, TaskCreationOptions.None, s);
@@ -241,7 +241,7 @@ namespace Tinker.PeerNetwork
 
 				if(!string.IsNullOrEmpty(error))
 				{
-					InvokeErrroDelegate(error);
+					InvokeErrorDelegate(error);
 				}
 
 				logger.Debug("StreamService ({0}) did stop input stream", GetHashCode());
@@ -273,7 +273,7 @@ namespace Tinker.PeerNetwork
 			// we don't wait for input to actually stop as it might be blocking waiting for incoming data
 		}
 
-		private void StartOutpuStream()
+		private void StartOutputStream()
 		{
 			lock (syncLock)
 			{
@@ -366,7 +366,7 @@ namespace Tinker.PeerNetwork
 			}
 		}
 
-		private void InvokeErrroDelegate(string error)
+		private void InvokeErrorDelegate(string error)
 		{
 			Task.Factory.StartNew(() => {
 				if (serviceDelegate != null)
