@@ -60,7 +60,7 @@ namespace Tinker.PeerNetwork
         /// the steps of one attempt must not overlap with another's.
         /// </summary>
         private QueuedTaskScheduler resolveTask = null;
-        private TaskCancellationSource resolveCancelSource = null;
+        private System.Threading.CancellationTokenSource resolveCancelSource = null;
         /// <summary>
         /// Set by a query answer for the name being resolved or by a resolve exception, and reset
         /// after each wait.
@@ -107,7 +107,7 @@ namespace Tinker.PeerNetwork
             resolveRetries = new Dictionary<string, int>();
 
             resolveTask = new QueuedTaskScheduler(System.Threading.Tasks.TaskScheduler.Default, 1);
-            resolveCancelSource = new TaskCancellationSource();
+            resolveCancelSource = new System.Threading.CancellationTokenSource();
             resolveSignal = new System.Threading.ManualResetEvent(false);
             resolveContext = new ContextHelper();
         }

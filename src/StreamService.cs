@@ -45,7 +45,7 @@ namespace Tinker.PeerNetwork
 
 		private readonly object syncLock = new Object();
 		private QueuedTaskScheduler delegateQueue;
-		private TaskCancellationSource delegateCancelSource;
+		private CancellationTokenSource delegateCancelSource;
 		private bool inputStarted = false;
 		private bool stopInputRequested = false;
 		private bool outputStarted = false;
@@ -60,7 +60,7 @@ namespace Tinker.PeerNetwork
 			// The delegate queue is created before the null-stream check so that the error
 			// callback there can be queued.
 			delegateQueue = new QueuedTaskScheduler(TaskScheduler.Default, 1);
-			delegateCancelSource = new TaskCancellationSource();
+			delegateCancelSource = new CancellationTokenSource();
 
 			if (networkStream == null)
 			{
