@@ -187,8 +187,6 @@ namespace Tinker.PeerNetwork
             // the constructor's catch swallows that.
             if (jsonData.GetType() == typeof(Dictionary<string, object>))
             {
-                Dictionary<string, object> data = (Dictionary<string, object>)jsonData;
-
                 object value;
 
                 // Keys present with a null value still overwrite the field with null.
@@ -197,18 +195,18 @@ namespace Tinker.PeerNetwork
                     SessionId = (string)value;
                 }
 
-                if (data.TryGetValue(FILE_HASH_KEY, out value) && value != null)
+                if (jsonData.TryGetValue(FILE_HASH_KEY, out value) && value != null)
                 {
                     // The hash travels as Base64 text.
                     FileHash = Convert.FromBase64String((string)value);
                 }
 
-                if (data.TryGetValue(RESOURCE_NAME_KEY, out value))
+                if (jsonData.TryGetValue(RESOURCE_NAME_KEY, out value))
                 {
                     ResourceName = (string)value;
                 }
 
-                if (data.TryGetValue(FRAME_SIZE_KEY, out value))
+                if (jsonData.TryGetValue(FRAME_SIZE_KEY, out value))
                 {
                     // Json.NET hands back integers as long, so Convert is used instead of a direct
                     // cast; negative or oversized values throw, and that throw aborts the rest of
@@ -216,57 +214,57 @@ namespace Tinker.PeerNetwork
                     FrameSize = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(FRAME_INDEX_KEY, out value))
+                if (jsonData.TryGetValue(FRAME_INDEX_KEY, out value))
                 {
                     FrameIndex = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(TOTAL_FRAME_NUMBER_KEY, out value))
+                if (jsonData.TryGetValue(TOTAL_FRAME_NUMBER_KEY, out value))
                 {
                     TotalFrameNumber = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(MESSAGE_TYPE_KEY, out value))
+                if (jsonData.TryGetValue(MESSAGE_TYPE_KEY, out value))
                 {
                     MessageType = (Type)Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(DATA_SIZE_KEY, out value))
+                if (jsonData.TryGetValue(DATA_SIZE_KEY, out value))
                 {
                     DataSize = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(FILE_NAME_KEY, out value))
+                if (jsonData.TryGetValue(FILE_NAME_KEY, out value))
                 {
                     FileName = (string)value;
                 }
 
-                if (data.TryGetValue(FILE_SIZE_KEY, out value))
+                if (jsonData.TryGetValue(FILE_SIZE_KEY, out value))
                 {
                     FileSize = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(ENCRYPTION_KEY, out value))
+                if (jsonData.TryGetValue(ENCRYPTION_KEY, out value))
                 {
                     Encryption = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(FILE_INDEX_KEY, out value))
+                if (jsonData.TryGetValue(FILE_INDEX_KEY, out value))
                 {
                     FileIndex = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(TOTAL_FILE_NUMBER_KEY, out value))
+                if (jsonData.TryGetValue(TOTAL_FILE_NUMBER_KEY, out value))
                 {
                     TotalFileNumber = Convert.ToUInt32(value);
                 }
 
-                if (data.TryGetValue(FILE_GROUP_ID_KEY, out value))
+                if (jsonData.TryGetValue(FILE_GROUP_ID_KEY, out value))
                 {
                     FileGroupId = (string)value;
                 }
 
-                if (data.TryGetValue(PUSHED_KEY, out value))
+                if (jsonData.TryGetValue(PUSHED_KEY, out value))
                 {
                     // A non-boolean JSON value here throws an invalid cast, and the constructor
                     // swallows it.

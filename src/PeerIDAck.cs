@@ -111,12 +111,9 @@ namespace Tinker.PeerNetwork {
         /// </summary>
         private bool SetupWithJsonString(string jsonString) {
             var jsonDict = JsonConvert.DeserializeObject<Dictionary<string, object>>(jsonString);
-            Dictionary<string, object> masterDict;
             string peerIdString;
 
             if (jsonDict.GetType() == typeof(Dictionary<string, object>)) {
-                masterDict = (Dictionary<string, object>)jsonDict;
-
                 // forPeerID
                 if (jsonDict.TryGetValue(FOR_PEER_ID_KEY, out object forPeerIdObj)) {
                     // The casts expect string values; a nested JSON object would make them throw
@@ -126,7 +123,7 @@ namespace Tinker.PeerNetwork {
                 }
 
                 // fromPeerID
-                if (masterDict.TryGetValue(FROM_PEER_ID_KEY, out object fromPeerIdObj)) {
+                if (jsonDict.TryGetValue(FROM_PEER_ID_KEY, out object fromPeerIdObj)) {
                     peerIdString = (String)fromPeerIdObj;
                     this.FromPeerID = new PeerID(peerIdString);
                 }
