@@ -436,7 +436,7 @@ namespace Tinker.PeerNetwork
 
 		private void ConfirmPeerConnection(PeerService service)
 		{
-			PeerConnectionState connectionState = PeerConnectionState.ConfirmedPeerConnection; ;
+			PeerConnectionState connectionState = PeerConnectionState.ConfirmedPeerConnection;
 
 			if (connectionState == PeerConnectionState.ConfirmedPeerConnection)
 			{
@@ -544,7 +544,7 @@ namespace Tinker.PeerNetwork
 
 		private void UsbManagerDidAttachDevice(Lightning.UsbDevice device)
 		{
-			NLog.LogManager.GetLogger("Core").Info("USB did attach: {0}", device.ToString());
+			logger.Info("USB did attach: {0}", device.ToString());
 
 			UsbService service = new UsbService(device, USB_LISTEN_PORT, this);
 

@@ -805,11 +805,10 @@ namespace Tinker.PeerNetwork
 
             try
             {
-                IPAddress ipAddress = null;
                 // rdata holds the 4 address bytes in network order. IPAddress(long) reads that
                 // value as network-order bytes, so on little-endian hardware the bytes 192,168,1,5
                 // give 192.168.1.5.
-                ipAddress = new IPAddress(BitConverter.ToUInt32(((byte[])rdata), 0));
+                IPAddress ipAddress = new IPAddress(BitConverter.ToUInt32((byte[])rdata, 0));
 
                 object ctx = resolveContext.ContextWithIdentifier(rService.Name);
                 if(ctx != null)

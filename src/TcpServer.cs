@@ -108,7 +108,7 @@ namespace Tinker.PeerNetwork
 
                         logger.Debug("TcpServer ({0}) did accept connection from {1}:{2}", 
                             GetHashCode(), 
-                            IPAddress.Parse(((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString()), 
+                            ((IPEndPoint)client.Client.RemoteEndPoint).Address, 
                             ((IPEndPoint)client.Client.RemoteEndPoint).Port.ToString());
                         if (tcpServerDelegate != null)
                         {
