@@ -42,8 +42,8 @@ namespace Tinker.PeerNetwork
         {
             if (coderDelegate != null)
             {
-                List<Byte> channel = new List<Byte>();
-                channel.AddRange(frame.Data);
+                List<Byte> payload = new List<Byte>();
+                payload.AddRange(frame.Data);
 
                 try
                 {
@@ -51,8 +51,8 @@ namespace Tinker.PeerNetwork
                     // MetadataSize 20 and DataSize 100 give bytes 0–19 as metadata and 20–119 as
                     // data. If the sizes exceed the payload, GetRange throws, and the frame is
                     // logged and dropped.
-                    byte[] metadataByteArr = channel.GetRange(0, (int)frame.MetadataSize).ToArray();
-                    byte[] dataByteArr = channel.GetRange((int)frame.MetadataSize, (int)frame.DataSize).ToArray();
+                    byte[] metadataByteArr = payload.GetRange(0, (int)frame.MetadataSize).ToArray();
+                    byte[] dataByteArr = payload.GetRange((int)frame.MetadataSize, (int)frame.DataSize).ToArray();
                     Metadata metadata = new Metadata(metadataByteArr);
 
                     coderDelegate.StreamCoderDecodedData(this, dataByteArr, metadata);

@@ -584,17 +584,16 @@ namespace Tinker.PeerNetwork
             }
 
             uint encryptionType = metadata.Encryption;
-            byte[] encryptedData = data;
-            // The variable is named encryptedData, but after this step it holds the decrypted
-            // bytes. With no delegate, encrypted data is passed on as it is.
+            byte[] decryptedData = data;
+            // With no delegate, encrypted data is passed on as it is.
             if (encryptionType > 0 && peerNetworkDelegate != null)
             {
-                encryptedData = peerNetworkDelegate.PeerNetworkDecryptedData(this, data, encryptionType);
+                decryptedData = peerNetworkDelegate.PeerNetworkDecryptedData(this, data, encryptionType);
             }
 
             if (session is DataTransferSession)
             {
-                ((DataTransferSession)session).AppendData(encryptedData, metadata);
+                ((DataTransferSession)session).AppendData(decryptedData, metadata);
             }
             else if (session is FileTransferSession)
             {
@@ -603,10 +602,10 @@ namespace Tinker.PeerNetwork
                 // must approve each chunk before it is appended.
                 if (peerNetworkDelegate != null)
                 {
-                    if (peerNetworkDelegate.PeerNetworkShouldProcessIncomingFileDataForSession(this, encryptedData, fileSession))
+                    if (peerNetworkDelegate.PeerNetworkShouldProcessIncomingFileDataForSession(this, decryptedData, fileSession))
                     {
-                        fileSession.AppendData(encryptedData, metadata);
-                        peerNetworkDelegate.PeerNetworkDidReceiveFileDataForSession(this, encryptedData, fileSession);
+                        fileSession.AppendData(decryptedData, metadata);
+                        peerNetworkDelegate.PeerNetworkDidReceiveFileDataForSession(this, decryptedData, fileSession);
                     }
                     else
                     {
